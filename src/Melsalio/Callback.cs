@@ -1,0 +1,5 @@
+namespace Melsalio {
+  public interface Callback {
+    void Callback (string op, object[] args);
+  }
+}
