@@ -189,23 +189,25 @@ namespace Gateway
         if (pret.Code != ProcessTransResultCode.OK) {
           return "";
         }
-        PaymentResponse rspns = posLink.PaymentResponse;
-        if (rspns == null || rspns.ResultCode == null) {
-          return "";
+        {
+          PaymentResponse rspns = posLink.PaymentResponse;
+          if (rspns == null || rspns.ResultCode == null) {
+            return "";
+          }
+          jout.Add("ResultCode",        rspns.ResultCode);
+          jout.Add("ResultTxt",         rspns.ResultTxt);
+          jout.Add("Timestamp",         rspns.Timestamp);
+          jout.Add("RefNum",            rspns.RefNum);
+          jout.Add("ApprovedAmount",    rspns.ApprovedAmount);
+          jout.Add("BogusAccountNum",   rspns.BogusAccountNum);
+          jout.Add("CardType",          rspns.CardType);
+          jout.Add("AuthCode",          rspns.AuthCode);
+          jout.Add("SigFileName",       rspns.SigFileName);
+          jout.Add("SignData",          rspns.SignData);
+          jout.Add("RemainingBalance",  rspns.RemainingBalance);
+          jout.Add("ExtData",           rspns.ExtData);
+          return jout.ToString();
         }
-        jout.Add("ResultCode",        rspns.ResultCode);
-        jout.Add("ResultTxt",         rspns.ResultTxt);
-        jout.Add("Timestamp",         rspns.Timestamp);
-        jout.Add("RefNum",            rspns.RefNum);
-        jout.Add("ApprovedAmount",    rspns.ApprovedAmount);
-        jout.Add("BogusAccountNum",   rspns.BogusAccountNum);
-        jout.Add("CardType",          rspns.CardType);
-        jout.Add("AuthCode",          rspns.AuthCode);
-        jout.Add("SigFileName",       rspns.SigFileName);
-        jout.Add("SignData",          rspns.SignData);
-        jout.Add("RemainingBalance",  rspns.RemainingBalance);
-        jout.Add("ExtData",           rspns.ExtData);
-        return jout.ToString();
       }
       catch (Exception e) {
         Console.WriteLine(e.StackTrace);
