@@ -161,7 +161,7 @@ namespace POSLink
     }
 
     internal PaymentResponse Pay (PaymentRequest request) {
-      string type = request.Type;
+      string type = request.Type, now = DateTime.Now.ToString("yyyyMMddHHmmss");
       ReportResponse kept;
       if (type == "VOID" || type == "ADJUST") {
         kept = batch.Find(t => t.RefNum == request.OrigRefNum && !t.Voided);
@@ -181,7 +181,7 @@ namespace POSLink
           PaymentType = type, Tender = Request.Name(Request.Tenders, request.TenderType), ECRRefNum = request.ECRRefNum,
           ResultCode = "000000", ResultTxt = "OK", RefNum = (batch.Count + 1).ToString(), ApprovedAmount = amount.ToString(),
           AuthCode = ((batchNum * 7919L + batch.Count * 104729L + amount) % 1000000).ToString("D6"),
-          Timestamp = DateTime.Now.ToString("yyyyMMddHHmmss")
+          Timestamp = now
         };
         batch.Add(kept);
       }
@@ -190,7 +190,7 @@ namespace POSLink
       }
       return new PaymentResponse {
         ResultCode = "000000", ResultTxt = "OK", RefNum = kept.RefNum, AuthCode = kept.AuthCode,
-        ApprovedAmount = kept.ApprovedAmount, Timestamp = DateTime.Now.ToString("yyyyMMddHHmmss")
+        ApprovedAmount = kept.ApprovedAmount, Timestamp = now
       };
     }
 
