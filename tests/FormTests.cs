@@ -19,6 +19,8 @@ public class FormTests {
     Assert.True(File.Exists(Page.Root + "/console.log"));
     Assert.Equal(Page.Root, Gateway.Log.root);
     Assert.Equal(Page.Root + "/data", Gateway.Pax.root);
+    var zone = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\Zones\\0");
+    Assert.NotEqual(0, (int) zone.GetValue("1201"));
   }
 
   [Fact]

@@ -30,8 +30,9 @@ namespace Fenvatix
       try {
         Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Internet Explorer\\Zoom\\")
           .SetValue("ZoomDisabled", 1, Microsoft.Win32.RegistryValueKind.DWord);
+        // 1201, unsafe ActiveX controls in the local machine zone, at Windows' default: Prompt.
         Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\Zones\\0\\")
-          .SetValue("1201", 0, Microsoft.Win32.RegistryValueKind.DWord);
+          .SetValue("1201", 1, Microsoft.Win32.RegistryValueKind.DWord);
       } catch (Exception) {}
 
       if (args != null && args.Length > 0) {
