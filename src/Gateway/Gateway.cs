@@ -34,7 +34,8 @@ namespace Gateway {
     private static DSIEMVXLib.DsiEMVX dsi;
 
     /// <summary>
-    /// The COM object is created once and reused. An unknown op or any exception returns "".
+    /// The COM object is created once and reused. An unknown op or any exception before the reply
+    /// returns ""; a reply that can't be logged is still returned.
     /// </summary>
     public static string Send(string op,string args)
     {
@@ -52,7 +53,7 @@ namespace Gateway {
         {
           Log.log(args);
           string r=dsi.ProcessTransaction(args);
-          Log.log(r);
+          try{Log.log(r);}catch(Exception){}
           return r;
         }
       }

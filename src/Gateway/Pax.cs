@@ -298,7 +298,7 @@ namespace Gateway
     private static CommSetting comm = null;
     private static LogManagement log = null;
     private static string async_Result = "";
-    private static Hashtable rem_Results = new Hashtable();
+    private static Hashtable rem_Results = Hashtable.Synchronized(new Hashtable());
 
     private static void async_BatchClose () {
       async_Result = BatchClose(comm);
