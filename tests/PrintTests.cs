@@ -34,6 +34,10 @@ public class PrintTests {
     Assert.Equal(head.Length + 5 * 4 + 7, printed.Length);
     Assert.Contains(printed.Skip(head.Length).Take(20), b => b != 0);
     Assert.Equal(Ascii("\u001Ba\0TAIL"), printed.Skip(head.Length + 20));
+    printed = PrintRaw("receipt", "HEAD\n<sign2:10,10^20,14^0,65535^30,12^40,11^~,~>\nTAIL");
+    Assert.Equal(Ascii("\u001Ba\0TAIL"), printed.Skip(head.Length + 20));
+    printed = PrintRaw("receipt", "HEAD\n<sign2:10,10^20,14^0,65535^30,12^40,11^~,~>\n");
+    Assert.Equal(Ascii("\u001Ba\0"), printed.Skip(head.Length + 20));
   }
 
   [Fact]

@@ -86,6 +86,7 @@ namespace Melsalio {
         if(reply!= null&&reply.Equals("OK")){break;}
       }
       if(reply == null||!reply.Equals("OK")){
+        Disconnect();
         return false;
       }
       // Modem families use different commands to enable caller ID; each is tried in turn, and the
@@ -98,6 +99,7 @@ namespace Melsalio {
         }
       }
       if(reply ==null||!reply.Equals("OK")){
+        Disconnect();
         return false;
       }
       // Attached only after the command exchange so ReadExisting in the handler cannot take the
@@ -228,7 +230,6 @@ namespace Melsalio {
       dialog.InitialDirectory=System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
       if(dialog.ShowDialog()!=System.Windows.Forms.DialogResult.OK){return false;}
       if(dialog.FileName.Length==0){return false;}
-      Stream stream=dialog.OpenFile();
       byte[] data;
       if(type.Equals("image/png;base64")){
         data=System.Convert.FromBase64String(text);
@@ -236,6 +237,7 @@ namespace Melsalio {
         // ASCII encoding writes '?' for any character outside 0-127.
         data=System.Text.Encoding.ASCII.GetBytes(text);
       }
+      Stream stream=dialog.OpenFile();
       stream.Write(data,0,data.Length);
       stream.Close();
       return true;
@@ -322,7 +324,7 @@ namespace Melsalio {
         return PrintRaw(name,printer,text,null,null);
       }
       if(tail.StartsWith("\n")){
-        tail=tail.Substring(2);
+        tail=tail.Substring(tail.StartsWith("\n\n")?2:1);
       }
       // ESC a n sets alignment: the image is printed centred, and left alignment is restored for
       // the tail.
@@ -420,7 +422,9 @@ namespace Melsalio {
           }
         }
       }
-      return DecodeImage(bitmap);
+      pen.Dispose();
+      graphics.Dispose();
+      using(bitmap){return DecodeImage(bitmap);}
     }
 
     private static Point point(string dot){
