@@ -19,7 +19,8 @@ public class FormTests {
     Assert.True(File.Exists(Page.Root + "/console.log"));
     Assert.Equal(Page.Root, Gateway.Log.root);
     Assert.Equal(Page.Root + "/data", Gateway.Pax.root);
-    var zone = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\Zones\\0");
+    // Named as the form names it: on a new machine Mono shows the value, not yet saved, only so.
+    var zone = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\Zones\\0\\");
     Assert.NotEqual(0, (int) zone.GetValue("1201"));
   }
 
