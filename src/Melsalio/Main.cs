@@ -362,16 +362,16 @@ namespace Melsalio {
     /// Contents run from the end of the tag to the first '&gt;' after it. With no tag or no closing
     /// '&gt;', text1 is the whole text and the other two outputs are null.
     /// </summary>
-    private static void ExtractTag(string text,string tag,out string text1,out string textt,out string text2){
+    private static void ExtractTag(string text,string tag,out string text1,out string contents,out string text2){
       text1=text;
-      textt=null;
+      contents=null;
       text2=null;
       int start=text.IndexOf(tag);
       if(start==-1){return;}
       int end=text.IndexOf(">",start);
       if(end==-1){return;}
       text1=text.Substring(0,start);
-      textt=text.Substring(start+tag.Length,end-(start+tag.Length));
+      contents=text.Substring(start+tag.Length,end-(start+tag.Length));
       text2=text.Substring(end+1);
     }
 
