@@ -79,7 +79,7 @@ namespace Fenvatix
       Melsalio.Modem.Disconnect();
       try {
         WebRequest req = WebRequest.Create("http://localhost:8081/nabo?op=exit");
-        WebResponse resp = req.GetResponse();
+        req.GetResponse();
       }
       catch (Exception) {
       }

@@ -381,7 +381,7 @@ namespace Melsalio {
     /// </summary>
     private static string Center(string text){
       string spaces="                                        ";
-      if(text.Length>=40){return text;}
+      if(text.Length>=spaces.Length){return text;}
       return spaces.Substring(0,(spaces.Length-text.Length)/2)+text;
     }
 
@@ -564,7 +564,7 @@ namespace Melsalio {
       int count=0;
       while(count<linesPerPage&&line<lines.Length){
         float top=margin+count*lineHeight;
-        ev.Graphics.DrawString(lines[line],font,Brushes.Black,(float)margin,top,new StringFormat());
+        ev.Graphics.DrawString(lines[line],font,Brushes.Black,margin,top,new StringFormat());
         count++;
         line++;
       }
